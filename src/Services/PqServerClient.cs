@@ -68,3 +68,9 @@ public sealed record PqStatusResponse(
 
 /// <summary>トークン使用量レコード。</summary>
 public sealed record PqTokens(int Input, int Output, int Total);
+
+/// <summary>Usage counts of one feature.</summary>
+public sealed record PqUsage(int UsedToday, int DailyLimit);
+
+/// <summary>Feature flags, as PlanAccess holds them.</summary>
+public sealed record PqFeatures(bool ImageGeneration, bool HtmlGeneration, bool WordpressPublishing);
