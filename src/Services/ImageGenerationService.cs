@@ -44,7 +44,7 @@ public sealed class ImageGenerationService
         };
 
         using var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-        using var response = await client.PostAsync("https://api.openai.com/v1/images/generations", content, cancellationToken);
+        using var response = await client.PostAsync(OpenAiService.BaseUrl + "images/generations", content, cancellationToken);
         var responseText = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (!response.IsSuccessStatusCode)

@@ -18,8 +18,11 @@ namespace ObviLix.Services;
 
 public sealed class OpenAiService
 {
-    private static readonly Uri ModelsUri = new("https://api.openai.com/v1/models");
-    private static readonly Uri ResponsesUri = new("https://api.openai.com/v1/responses");
+    // OPENAI_BASE_URL (a base ending in /v1/) points the calls at another server, such as a local
+    // stand-in; unset, the real API is called.
+    internal static readonly string BaseUrl = Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1/";
+    private static readonly Uri ModelsUri = new(BaseUrl + "models");
+    private static readonly Uri ResponsesUri = new(BaseUrl + "responses");
     private readonly PromptService _promptService;
 
     public OpenAiService()
