@@ -160,40 +160,40 @@ public partial class MainWindow : Window
             ImageCount = _plan.ImageGeneration ? 1 : 0
         };
 
-        GenerationResponse response;
-        using (var cancellation = BeginWork("AI 글을 생성하는 중입니다..."))
-        {
-            try
-            {
-                response = await _openAiService.GenerateArticleAsync(_apiKey, request, cancellation.Token);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, cancellation.IsCancellationRequested ? "생성을 취소했습니다." : ex.Message, "AI 글 생성");
-                return;
-            }
-            finally { EndWork(); }
-        }
-
+        var response = await RunCancellableAsync("AI 글을 생성하는 중입니다...", "AI 글 생성",
+            token => _openAiService.GenerateArticleAsync(_apiKey, request, token));
+        if (response is null) return;
         UsageText.Text = $"토큰 {response.InputTokens:N0} + {response.OutputTokens:N0} = {response.TotalTokens:N0} · 예상 비용 ${response.EstimatedUsd:0.0000}";
         await CompleteGenerationAsync(topic, response.Article);
     }
 
-    private CancellationTokenSource BeginWork(string status)
+    /// <summary>
+    /// Runs a job that the 취소 button can cancel; a failure or a cancellation is shown as a
+    /// message and gives null.
+    /// </summary>
+    private async Task<T?> RunCancellableAsync<T>(string status, string caption, Func<CancellationToken, Task<T>> job) where T : class
     {
-        _cancellation = new CancellationTokenSource();
+        using var cancellation = new CancellationTokenSource();
+        _cancellation = cancellation;
         AiButton.IsEnabled = false;
         CancelButton.IsEnabled = true;
         StatusText.Text = status;
-        return _cancellation;
-    }
-
-    private void EndWork()
-    {
-        _cancellation = null;
-        AiButton.IsEnabled = true;
-        CancelButton.IsEnabled = false;
-        StatusText.Text = string.Empty;
+        try
+        {
+            return await job(cancellation.Token);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, cancellation.IsCancellationRequested ? "생성을 취소했습니다." : ex.Message, caption);
+            return null;
+        }
+        finally
+        {
+            _cancellation = null;
+            AiButton.IsEnabled = true;
+            CancelButton.IsEnabled = false;
+            StatusText.Text = string.Empty;
+        }
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => _cancellation?.Cancel();
@@ -271,20 +271,10 @@ public partial class MainWindow : Window
 
         var image = _article.Images.FirstOrDefault();
         var prompt = string.IsNullOrWhiteSpace(image?.Prompt) ? _article.Title : image.Prompt;
-        byte[] bytes;
-        using (var cancellation = BeginWork("이미지를 생성하는 중입니다..."))
-        {
-            try
-            {
-                bytes = await _imageService.GenerateAsync(_apiKey, prompt, (string)ImageSizeBox.SelectedItem, _settings.TimeoutSeconds, cancellation.Token);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, cancellation.IsCancellationRequested ? "생성을 취소했습니다." : ex.Message, "이미지 생성");
-                return;
-            }
-            finally { EndWork(); }
-        }
+        var size = (string)ImageSizeBox.SelectedItem;
+        var bytes = await RunCancellableAsync("이미지를 생성하는 중입니다...", "이미지 생성",
+            token => _imageService.GenerateAsync(_apiKey, prompt, size, _settings.TimeoutSeconds, token));
+        if (bytes is null) return;
 
         var dialog = new SaveFileDialog
         {
