@@ -14,7 +14,7 @@ using ObviLix.Services;
 
 namespace ObviLix;
 
-public partial class MainWindow : Window
+public sealed partial class MainWindow : Window
 {
     private static readonly string[] ArticleTypes = ["정보글", "리스트형", "비교글", "후기글"];
     private static readonly string[] WritingStyles = ["기본", "전문가형", "친근한 말투", "뉴스형"];
