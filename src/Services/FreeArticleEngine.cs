@@ -38,8 +38,11 @@ public sealed class FreeArticleEngine
         var keywords = BuildRelatedKeywords(topic, intent, profile);
         var sections = BuildPlan(topic, articleType, style, intent, profile, keywords);
         // BuildPlan's size depends on the intent: 7 sections for most intents, and 3 to 10 items
-        // plus 3 for lists. ResizePlan then trims or pads that plan to the length target.
-        sections = ResizePlan(sections, GetSectionTarget(length), topic, style, intent, profile, keywords);
+        // plus 3 for lists. ResizePlan then trims or pads that plan to the length target, which for
+        // a list is raised to keep the opening section and every item that the title counts.
+        var target = GetSectionTarget(length);
+        if (intent == Intent.List) target = Math.Max(target, 1 + ListItemCount(ExtractCount(topic)));
+        sections = ResizePlan(sections, target, topic, style, intent, profile, keywords);
 
         // The plain builder gets raw text with blank lines between blocks, while html gets encoded
         // markup with no separators.
@@ -136,8 +139,8 @@ public sealed class FreeArticleEngine
         if (intent == Intent.List)
         {
             // Example: "캠핑 용품 7가지" gives n = "7". A list topic matched only by a word such as
-            // "추천", or whose number is 0, gets five.
-            var n = count > 0 ? count.ToString() : "5";
+            // "추천", or whose number is 0, gets five; the count is clamped as the list sections are.
+            var n = ListItemCount(count).ToString();
             titles.Add($"{core} TOP {n}｜실제로 자주 쓰는 기준으로 정리");
             titles.Add($"{core} {n}가지 추천｜용도별 선택 기준까지");
             titles.Add($"{core} 순위보다 중요한 {n}가지 선택 기준");
@@ -307,7 +310,7 @@ public sealed class FreeArticleEngine
     /// </summary>
     private static IEnumerable<Section> BuildListSections(string topic, int requestedCount, string style, TopicProfile profile)
     {
-        int count = Math.Clamp(requestedCount > 0 ? requestedCount : 5, 3, 10);
+        int count = ListItemCount(requestedCount);
         string[] labels = { "가장 자주 쓰는 기본형", "활용도가 높은 실속형", "공간과 시간을 줄이는 편의형", "관리하기 쉬운 입문형", "상황에 따라 유용한 보조형", "반복 사용에 적합한 내구형", "가성비를 고려한 선택형", "기능을 집중한 전문형", "가족이 함께 쓰기 좋은 공유형", "보관이 쉬운 간편형" };
         for (int i = 0; i < count; i++)
         {
@@ -910,6 +913,12 @@ public sealed class FreeArticleEngine
         "아주 길게" => 14,
         _ => 8
     };
+
+    /// <summary>
+    /// The number of items in a list article and its title: 5 without a count, else the count
+    /// clamped to 3–10, the number of labels that BuildListSections has.
+    /// </summary>
+    private static int ListItemCount(int requestedCount) => Math.Clamp(requestedCount > 0 ? requestedCount : 5, 3, 10);
 
     /// <summary>
     /// Only the first run of digits is used: "3인 가족 캠핑 용품 5가지" yields 3. A run too large for int

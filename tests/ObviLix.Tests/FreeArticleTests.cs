@@ -41,6 +41,10 @@ public sealed class FreeArticleTests
         Assert.DoesNotContain("8. ", article.PlainText);
         Assert.Contains("인터넷에서 확인 가능한 구체적 자료를 충분히 찾지 못했습니다", article.PlainText);
         Assert.DoesNotContain("참고한 출처", article.PlainText);
+
+        var twenty = CreateFree("캠핑 용품 20가지", new WebResearchResult());
+        Assert.StartsWith("캠핑 용품 TOP 10｜", twenty.Title);
+        Assert.Contains("10. 보관이 쉬운 간편형", twenty.PlainText);
     }
 
     [Fact]
