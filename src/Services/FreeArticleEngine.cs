@@ -890,13 +890,15 @@ public sealed class FreeArticleEngine
     /// <summary>
     /// Profiles are tested in a fixed order with case-insensitive substring search, and the first
     /// hit wins. Example: "다이어트 식단" is Food, not Health, because the Food words are checked first.
+    /// "약" and "리스" count only where they mean medicine and lease: not inside 계약, 예약, 절약, 요약
+    /// or 약속, nor inside a word such as 리스트 or 크리스마스.
     /// </summary>
     private static TopicProfile DetectProfile(string topic)
     {
         if (ContainsAny(topic, "칼로리", "밥", "음식", "요리", "주방", "식단", "영양", "레시피")) return TopicProfile.Food;
         if (ContainsAny(topic, "사랑", "연애", "호감", "짝사랑", "이별", "남자친구", "여자친구", "관계")) return TopicProfile.Relationship;
-        if (ContainsAny(topic, "건강", "통증", "증상", "병원", "약", "질환", "다이어트", "운동")) return TopicProfile.Health;
-        if (ContainsAny(topic, "보험", "카드", "대출", "금리", "투자", "주식", "세금", "리스", "연금", "지원금")) return TopicProfile.Finance;
+        if (ContainsAny(topic, "건강", "통증", "증상", "병원", "질환", "다이어트", "운동") || Regex.IsMatch(topic, "(?<![계예절요])약(?!속)")) return TopicProfile.Health;
+        if (ContainsAny(topic, "보험", "카드", "대출", "금리", "투자", "주식", "세금", "연금", "지원금") || Regex.IsMatch(topic, "(?<!\\w)리스(?!트)")) return TopicProfile.Finance;
         if (ContainsAny(topic, "고소", "법률", "소송", "계약", "사기", "민사", "형사", "개인회생", "저작권", "상표권")) return TopicProfile.Legal;
         if (ContainsAny(topic, "제품", "용품", "추천", "구매", "가전", "기기", "노트북", "휴대폰", "자동차")) return TopicProfile.Product;
         if (ContainsAny(topic, "여행", "호텔", "항공", "공항", "맛집", "코스", "숙소")) return TopicProfile.Travel;

@@ -48,6 +48,15 @@ public sealed class FreeArticleTests
     }
 
     [Fact]
+    public void ProfileWordsCountOnlyWhereTheyMeanTheProfile()
+    {
+        Assert.Contains("#증상", CreateFree("감기약 부작용", new WebResearchResult()).Tags);
+        Assert.Contains("#증거", CreateFree("전세 계약 주의사항", new WebResearchResult()).Tags);
+        Assert.Contains("#수수료", CreateFree("자동차 리스", new WebResearchResult()).Tags);
+        Assert.Contains("#사용후기", CreateFree("캠핑 용품 리스트", new WebResearchResult()).Tags);
+    }
+
+    [Fact]
     public void RecommendedTitlesFollowTheArticleType()
     {
         var titles = _engine.CreateRecommendedTitles("아이폰 갤럭시", "비교글");
