@@ -27,6 +27,7 @@ For zero requested images, return an empty images array and keep the legacy imag
         {
             "짧게" => ("3,000~4,500 Korean characters", "8~12", "5~7 major H2 sections"),
             "길게" => ("12,000~18,000 Korean characters", "15~25", "10~14 major H2 sections"),
+            "아주 길게" => ("18,000~24,000 Korean characters", "20~30", "14~18 major H2 sections"),
             _ => ("7,000~10,000 Korean characters", "12~18", "8~11 major H2 sections")
         };
 
@@ -56,6 +57,7 @@ Rules:
     {
         "짧게" => 7000,
         "길게" => 26000,
+        "아주 길게" => 32000,
         _ => 15000
     };
 }

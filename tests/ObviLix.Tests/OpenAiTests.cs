@@ -72,6 +72,16 @@ public sealed class OpenAiTests : IClassFixture<OpenAiStubFixture>
         Assert.Contains("gpt-unknown", error.Message);
     }
 
+    [Fact]
+    public void VeryLongAsksForMoreThanLong()
+    {
+        var prompt = new PromptService();
+        var veryLong = new ArticleGenerationRequest { Keyword = "수박 효능", Length = "아주 길게" };
+
+        Assert.True(prompt.GetMaximumOutputTokens("아주 길게") > prompt.GetMaximumOutputTokens("길게"));
+        Assert.Contains("18,000~24,000 Korean characters", prompt.BuildUserPrompt(veryLong));
+    }
+
     [Theory]
     [InlineData("16:9", 1536, 1024)]
     [InlineData("세로형", 1024, 1536)]
