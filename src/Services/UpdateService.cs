@@ -16,7 +16,7 @@ public sealed class UpdateService
     public async Task<bool> DownloadAndInstallAsync(string downloadUrl, string latestVersion, CancellationToken cancellationToken = default)
     {
 
-        if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+        if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
         {
             throw new InvalidOperationException("업데이트 다운로드 주소가 올바르지 않습니다.");
         }

@@ -1,6 +1,10 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -44,20 +48,45 @@ internal static class TestSupport
     }
 
     /// <summary>
-    /// Answers every request with the same bytes until the listener stops.
+    /// Answers every request over HTTPS with the same bytes until the listener stops. Url ends with
+    /// a slash; the certificate is trusted for 127.0.0.1 in the test user's root store.
     /// </summary>
-    internal static async Task ServeAsync(HttpListener listener, byte[] body)
+    internal static TcpListener ServeOverHttps(byte[] body, out string url)
     {
-        try
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        url = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        _ = Task.Run(async () =>
         {
-            while (listener.IsListening)
+            try
             {
-                var context = await listener.GetContextAsync();
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
+                while (true)
+                {
+                    using var client = await listener.AcceptTcpClientAsync();
+                    using var tls = new SslStream(client.GetStream());
+                    await tls.AuthenticateAsServerAsync(Certificate.Value);
+                    _ = await tls.ReadAsync(new byte[8192]);
+                    await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                    await tls.WriteAsync(body);
+                }
             }
-        }
-        catch (HttpListenerException) { }
-        catch (ObjectDisposedException) { }
+            catch (ObjectDisposedException) { }
+            catch (SocketException) { }
+        });
+        return listener;
     }
+
+    private static readonly Lazy<X509Certificate2> Certificate = new(() =>
+    {
+        using var key = ECDsa.Create();
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+    });
 }
