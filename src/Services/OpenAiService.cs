@@ -31,8 +31,8 @@ public sealed class OpenAiService
     }
 
     /// <summary>
-    /// Returns a result instead of throwing for every failure it catches. A blank key returns early
-    /// without any request being sent.
+    /// Returns a result instead of throwing for every failure it catches; a cancellation by the
+    /// caller is thrown on. A blank key returns early without any request being sent.
     /// </summary>
     public async Task<ApiTestResult> TestConnectionAsync(
         string apiKey,
@@ -86,7 +86,7 @@ public sealed class OpenAiService
         {
             return ApiTestResult.Fail($"네트워크 연결에 실패했습니다: {ex.Message}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return ApiTestResult.Fail($"연결 테스트 중 오류가 발생했습니다: {ex.Message}");
         }
