@@ -796,8 +796,8 @@ public sealed class FreeArticleEngine
     /// </summary>
     private static List<string> BuildRelatedKeywords(string topic, Intent intent, TopicProfile profile)
     {
-        var title = CleanTitleTopic(topic);
-        var keywords = new List<string> { title };
+        var core = CleanTitleTopic(topic);
+        var keywords = new List<string> { core };
         string[] additions = profile switch
         {
             TopicProfile.Food => new[] { "사용법", "보관", "칼로리", "준비 시간", "세척", "가성비" },
